@@ -299,13 +299,14 @@ namespace KNmTopemBD
 
         /// <summary>
         /// These values are kept so that InicializaServer can rebuild the channel after a failure.
-        /// Each call replaces the current channel.
+        /// Each call aborts and replaces the current channel.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
 
+            ((System.ServiceModel.IClientChannel)com)?.Abort();
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerWcfService>(valueA, valueB).Channel;
 
         }
@@ -335,13 +336,13 @@ namespace KNmTopemBD
 
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {

@@ -194,8 +194,10 @@ namespace KNmTopemBD.Tests
             otro.Iniciar(puerto);
             ex = Assert.Throws<COMException>(() => cliente.AS_GetParams("CLIENTES", ref ownerData));
             Assert.Equal("Usuario o clave no válidos", ex.Message);
-            cliente.Dispose();
+
             otro.Detener();
+            Assert.Throws<COMException>(() => cliente.AS_GetProviderNames());
+            cliente.Dispose();
         }
 
         [Fact]
