@@ -474,8 +474,7 @@ namespace KNmTopemBD
             try
             {
                 object[] pArrDatos = (object[])pDataIN;
-                int iRespuesta = com.GenerarRMT(pArrDatos);
-                return iRespuesta;
+                return com.GenerarRMT(pArrDatos);
             }
             catch (System.ServiceModel.FaultException ex)
             {
